@@ -2,9 +2,8 @@
 
 using System;
 using System.Linq;
-using Helpers;
-using SimNet.Helpers;
-using SimNet;
+using Welmelio.Helpers;
+using Welmelio.SimNet;
 
 namespace Welmelio.OP30
 {
