@@ -192,7 +192,7 @@ namespace Welmelio.OP30
 
 		private void Report(byte[] data)
 		{
-			if (data.Length < 8 || data[0] != 0x41 || data[1] != 0x9F || data[2] != 0x51 || data[3] != 0x01 || (data[4] & 0x07) != 1)
+			if (data.Length < 8 || data[0] != 0x41 || data[1] != 0x9F || data[2] != 0x51 || (data[3] & 0x07) != 0x01 || (data[4] & 0x07) != 1)
 			{
 				return;
 			}

@@ -209,9 +209,9 @@ namespace Welmelio.OP30
 				return;
 			}
 			
-			// The manufacturer code is 11 bits, the low byte plus the low 5 bits of the next byte;
-			// for example 0x51, 0x01 gives 0x51 + (0x01 << 8) = 337.
-			manufacturingCode = (ushort)(nmeaMessage.data[2] + ((nmeaMessage.data[3] & 0x1F) << 8));
+			// The manufacturer code is 11 bits, the low byte plus the low 3 bits of the next byte,
+			// whose reserved bits are left out; for example 0x51, 0x01 gives 0x51 + (0x01 << 8) = 337.
+			manufacturingCode = (ushort)(nmeaMessage.data[2] + ((nmeaMessage.data[3] & 0x07) << 8));
 			
 			switch (manufacturingCode)
 			{

@@ -56,7 +56,7 @@ namespace Welmelio.OP30.Tests
 		public void FindsKeypadsFromPowerOnAndParameterFrames()
 		{
 			using (OP30Manager manager = new OP30Manager())
-			using (OP30Keypad keypad = Keypad(10), other = Keypad(11), maker = Keypad(12), product = Keypad(13), elsewhere = Keypad(14), shortFrame = Keypad(15), last = Keypad(16))
+			using (OP30Keypad keypad = Keypad(10), other = Keypad(11), maker = Keypad(12), product = Keypad(13), elsewhere = Keypad(14), shortFrame = Keypad(15), last = Keypad(16), reserved = Keypad(17))
 			{
 				manager.NewOP30Found += delegate { throw new InvalidOperationException("a handler that throws"); };
 				BlockingCollection<IOP30Device> found = Events(h => manager.NewOP30Found += h);
@@ -72,9 +72,14 @@ namespace Welmelio.OP30.Tests
 				Assert.Equal((ushort)0x0A07, device.HighToneFrequency);
 				Assert.Equal((byte)8, device.GroupId);
 				Assert.Same(device, manager.GetOP30s().Single());
+				// The reserved bits 3-4 of byte 3 are set, as keypads send them.
+				Receive(61184, 10, 1, 0x41, 0x9F, 0x51, 0x19, (8 << 3) | 1, 99, 0, 0);
+				Assert.True(SpinWait.SpinUntil(() => device.GroupId == 99, Wait));
 
 				Receive(61184, 11, 255, 0x41, 0x9F, 0x51, 0x01, 0x09, 0, 0, 0);
 				Assert.Equal(11, Next(found).Nmea2000Address);
+				Receive(61184, 17, 255, 0x41, 0x9F, 0x51, 0x19, 0x09, 0, 0, 0);
+				Assert.Equal(17, Next(found).Nmea2000Address);
 
 				Receive(65332, 12, 255, 0x42, 0x9F, 1, 1, 0, 0xFF, 0xFF, 0xFF);
 				Receive(65332, 13, 255, 0x41, 0x9F, 2, 1, 0, 0xFF, 0xFF, 0xFF);
@@ -82,7 +87,7 @@ namespace Welmelio.OP30.Tests
 				Receive(65332, 15, 255, 0x41, 0x9F, 1, 1, 0, 0xFF, 0xFF);
 				last.PowerOn();
 				Assert.Equal(16, Next(found).Nmea2000Address);
-				Assert.Equal(new byte[] { 10, 11, 16 }, manager.GetOP30s().Select(d => d.Nmea2000Address).OrderBy(a => a));
+				Assert.Equal(new byte[] { 10, 11, 16, 17 }, manager.GetOP30s().Select(d => d.Nmea2000Address).OrderBy(a => a));
 			}
 		}
 
