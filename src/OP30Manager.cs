@@ -28,6 +28,8 @@ namespace Welmelio.OP30
 		/// an OP30Timeout.
 		/// </summary>
 		private Dictionary<byte, IOP30Device> _protoOp30s = new Dictionary<byte, IOP30Device>();
+		// Guards both maps, which the receive thread, the timeout timer and callers all reach.
+		private object _op30sLock = new object();
 		
 		const int TIMEOUTPOLL_PERIOD_INMS = 1000;
 		private bool _disposed;
@@ -107,8 +109,11 @@ namespace Welmelio.OP30
 
 		public IOP30Device[] GetOP30s()
 		{
-			List<IOP30Device> list = new List<IOP30Device>(_op30s.Values);
-			return list.ToArray();
+			lock (_op30sLock)
+			{
+				List<IOP30Device> list = new List<IOP30Device>(_op30s.Values);
+				return list.ToArray();
+			}
 		}
 
 
@@ -125,14 +130,17 @@ namespace Welmelio.OP30
 					SimnetMulticastEvents.SinglePacketReceived -= _messageCallback;
 					_messageCallback = null;
 					
-					foreach (IOP30Device protoDevice in _protoOp30s.Values)
+					lock (_op30sLock)
 					{
-						protoDevice.Dispose();
-					}
-					
-					foreach (IOP30Device device in _op30s.Values)
-					{
-						device.Dispose();
+						foreach (IOP30Device protoDevice in _protoOp30s.Values)
+						{
+							protoDevice.Dispose();
+						}
+						
+						foreach (IOP30Device device in _op30s.Values)
+						{
+							device.Dispose();
+						}
 					}
 				}
 			}
@@ -177,12 +185,15 @@ namespace Welmelio.OP30
 		
 		private void CheckIfOP30IsNew(byte sourceAddress)
 		{			
-			if (!(_protoOp30s.ContainsKey(sourceAddress) || _op30s.ContainsKey(sourceAddress)))
+			lock (_op30sLock)
 			{
-				IOP30Device newGuy = new DotNetOP30(sourceAddress);
-				newGuy.InfoUpdated += new EventHandler(newGuy_InfoUpdated);
-				
-				_protoOp30s[sourceAddress] = newGuy;
+				if (!(_protoOp30s.ContainsKey(sourceAddress) || _op30s.ContainsKey(sourceAddress)))
+				{
+					IOP30Device newGuy = new DotNetOP30(sourceAddress);
+					newGuy.InfoUpdated += new EventHandler(newGuy_InfoUpdated);
+					
+					_protoOp30s[sourceAddress] = newGuy;
+				}
 			}
 		}
 
@@ -282,43 +293,46 @@ namespace Welmelio.OP30
 
 		private void TimeoutPoll(object state)
 		{
-			List<byte> removalList = new List<byte>();
-			
-			// Timed-out keys are collected first because removing from a Dictionary while
-			// enumerating its keys throws.
-			foreach (byte key in _op30s.Keys)
+			lock (_op30sLock)
 			{
-				if (_op30s[key].TimedOut)
+				List<byte> removalList = new List<byte>();
+				
+				// Timed-out keys are collected first because removing from a Dictionary while
+				// enumerating its keys throws.
+				foreach (byte key in _op30s.Keys)
 				{
-					removalList.Add(key);
+					if (_op30s[key].TimedOut)
+					{
+						removalList.Add(key);
+					}
 				}
-			}
-			
-			foreach (byte key in removalList)
-			{
-				IOP30Device timedOut = _op30s[key];
-				_op30s.Remove(key);
-				// The timeout event goes out before Dispose and runs asynchronously, so handlers
-				// may see a device that is already disposed.
-				FireOP30Event(_op30Timeout, timedOut);
-				timedOut.Dispose();
-			}
-			
-			removalList.Clear();
-			
-			foreach (byte key in _protoOp30s.Keys)
-			{
-				if (_protoOp30s[key].TimedOut)
+				
+				foreach (byte key in removalList)
 				{
-					removalList.Add(key);
+					IOP30Device timedOut = _op30s[key];
+					_op30s.Remove(key);
+					// The timeout event goes out before Dispose and runs asynchronously, so handlers
+					// may see a device that is already disposed.
+					FireOP30Event(_op30Timeout, timedOut);
+					timedOut.Dispose();
 				}
-			}
-			
-			foreach (byte key in removalList)
-			{
-				IOP30Device toDust = _protoOp30s[key];
-				_protoOp30s.Remove(key);
-				toDust.Dispose();
+				
+				removalList.Clear();
+				
+				foreach (byte key in _protoOp30s.Keys)
+				{
+					if (_protoOp30s[key].TimedOut)
+					{
+						removalList.Add(key);
+					}
+				}
+				
+				foreach (byte key in removalList)
+				{
+					IOP30Device toDust = _protoOp30s[key];
+					_protoOp30s.Remove(key);
+					toDust.Dispose();
+				}
 			}
 		}
 		
@@ -328,41 +342,44 @@ namespace Welmelio.OP30
 			IOP30Device updatedDevice = sender as IOP30Device;
 			if (updatedDevice != null)
 			{
-				// A device already confirmed is also found as new below only if it is in both
-				// maps, which CheckIfOP30IsNew prevents, so confirmed devices get only the change
-				// event.
-				if (_op30s.ContainsKey(updatedDevice.Nmea2000Address))
+				lock (_op30sLock)
 				{
-					//already known, so this is a change notice
-					FireOP30Event(_op30Changed, updatedDevice);
-				}
-				
-				if (_protoOp30s.ContainsKey(updatedDevice.Nmea2000Address))
-				{
-					//Move it from the proto list to the main list
-					_protoOp30s.Remove(updatedDevice.Nmea2000Address);
-					
-					// If the address is already confirmed, the provisional entry is dropped here
-					// without being disposed.
-					if (!_op30s.ContainsKey(updatedDevice.Nmea2000Address))
+					// A device already confirmed is also found as new below only if it is in both
+					// maps, which CheckIfOP30IsNew prevents, so confirmed devices get only the change
+					// event.
+					if (_op30s.ContainsKey(updatedDevice.Nmea2000Address))
 					{
+						//already known, so this is a change notice
+						FireOP30Event(_op30Changed, updatedDevice);
+					}
+					
+					if (_protoOp30s.ContainsKey(updatedDevice.Nmea2000Address))
+					{
+						//Move it from the proto list to the main list
+						_protoOp30s.Remove(updatedDevice.Nmea2000Address);
 						
-						//It's a new install or one that was replaced. Set to factory settings.
-						uint thisMasterId = SimNetDllImport.ulGetSimNetIdentityNumber();
-						// A master id equal to this unit's identity means the stored settings came
-						// from this unit, so they are reset before the keypad is announced.
-						if (updatedDevice.MasterId == thisMasterId)
+						// If the address is already confirmed, the provisional entry is dropped here
+						// without being disposed.
+						if (!_op30s.ContainsKey(updatedDevice.Nmea2000Address))
 						{
-							//Calibration information is comming from us but it doesn't belong. So clear it.
-							updatedDevice.Reclaim();
+							
+							//It's a new install or one that was replaced. Set to factory settings.
+							uint thisMasterId = SimNetDllImport.ulGetSimNetIdentityNumber();
+							// A master id equal to this unit's identity means the stored settings came
+							// from this unit, so they are reset before the keypad is announced.
+							if (updatedDevice.MasterId == thisMasterId)
+							{
+								//Calibration information is comming from us but it doesn't belong. So clear it.
+								updatedDevice.Reclaim();
+							}
+							
+							// The device is added before the event fires so GetOP30s already returns
+							// it when handlers run.
+							_op30s.Add(updatedDevice.Nmea2000Address, updatedDevice);
+							
+							FireOP30Event(_newOP30Found, updatedDevice);
+						
 						}
-						
-						// The device is added before the event fires so GetOP30s already returns
-						// it when handlers run.
-						_op30s.Add(updatedDevice.Nmea2000Address, updatedDevice);
-						
-						FireOP30Event(_newOP30Found, updatedDevice);
-						
 					}
 				}
 			}
