@@ -94,7 +94,7 @@ namespace Welmelio.OP30
 		
 		public OP30Manager()
 		{
-			_messageCallback = new EventHandler<NmeaMessageEventArgs>(SimnetMulticastEvents_SingleFrameReceived);
+			_messageCallback = new EventHandler<NmeaMessageEventArgs>(SimnetMulticastEvents_SinglePacketReceived);
 			SimnetMulticastEvents.SinglePacketReceived += _messageCallback;
 			timeoutCheck = new System.Threading.Timer(TimeoutPoll, null, TIMEOUTPOLL_PERIOD_INMS, TIMEOUTPOLL_PERIOD_INMS);
 		}
@@ -269,7 +269,7 @@ namespace Welmelio.OP30
 		}
 
 		
-		private void SimnetMulticastEvents_SingleFrameReceived(object sender, NmeaMessageEventArgs nmeaMessageArgs)
+		private void SimnetMulticastEvents_SinglePacketReceived(object sender, NmeaMessageEventArgs nmeaMessageArgs)
 		{
 			NmeaMessage nmeaMessage = nmeaMessageArgs.Message;
 			// Messages addressed to some other node are ignored; only ones for this unit or for
