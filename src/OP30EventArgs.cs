@@ -21,10 +21,10 @@ namespace Welmelio.OP30
 		}
 		public OP30EventArgs(IOP30Device newGuy)
 		{
-			_oP30 = newGuy;
+			_op30 = newGuy;
 		}
 
-		private IOP30Device _oP30;
-		public IOP30Device OP30 { get { return _oP30; } }
+		private IOP30Device _op30;
+		public IOP30Device OP30 { get { return _op30; } }
 	}
 }
